@@ -155,6 +155,36 @@ public static class Crypto
         return sb.ToString();
     }
 
+    /// <summary>
+    /// The inverse of <see cref="RecoveryText"/>: hyphens, spaces and capitals do not matter, and Crockford's
+    /// O, I and L read as 0, 1 and 1. The vault key, or null when the text is not complete or its check does not match.
+    /// </summary>
+    public static Secret? ParseRecovery(string text)
+    {
+        Span<byte> bytes = stackalloc byte[KeyBytes + 2];
+        Span<byte> check = stackalloc byte[2];
+        int bits = 0, acc = 0, count = 0;
+        try
+        {
+            foreach (var ch in text)
+            {
+                if (ch is '-' or ' ') continue;
+                var c = char.ToUpperInvariant(ch) switch { 'O' => '0', 'I' or 'L' => '1', var other => other };
+                var i = Crockford.IndexOf(c);
+                // 55 characters carry the 34 bytes; anything more or anything else is not a recovery key.
+                if (i < 0 || count == bytes.Length) return null;
+                acc = (acc << 5) | i;
+                bits += 5;
+                if (bits >= 8) { bytes[count++] = (byte)(acc >> bits - 8); bits -= 8; }
+                acc &= (1 << bits) - 1;
+            }
+            if (count != bytes.Length) return null;
+            RecoveryCheck(bytes[..KeyBytes], check);
+            return check.SequenceEqual(bytes[KeyBytes..]) ? Secret.From(bytes[..KeyBytes]) : null;
+        }
+        finally { CryptographicOperations.ZeroMemory(bytes); }
+    }
+
     /// <summary>Times one Argon2id derivation with <paramref name="kdf"/>, in ms.</summary>
     public static double Measure(KdfParams kdf)
     {
