@@ -874,6 +874,53 @@ public sealed class Vault : IDisposable
         return unused;
     }
 
+    /// Reads the whole vault from the disk and verifies every record and every part of every file against its
+    /// integrity tag. Damage, missing data and tampering are reported; nothing is changed. Progress is reported in
+    /// bytes, as increments.
+    public CheckResult Check(IProgress<long>? progress = null, CancellationToken ct = default)
+    {
+        var result = new CheckResult();
+        var header = Path.Combine(_folder, VaultHeader.FileName);
+        foreach (var (path, kind) in new[] { (header, "header"), (header + ".bak", "header-copy") })
+        {
+            try { VaultHeader.Read(path); }
+            catch (Exception e) when (e is VaultException or IOException) { result.Damage.Add(new CheckIssue(kind, "")); }
+        }
+        Reload();
+        foreach (var _ in DamagedRecords) result.Damage.Add(new CheckIssue("record", ""));
+        List<Node> files;
+        lock (_gate) files = _nodes.Values.Where(n => !n.IsFolder).ToList();
+        var buffer = GC.AllocateArray<byte>(64 * 1024, pinned: true);
+        try
+        {
+            foreach (var n in files)
+            {
+                ct.ThrowIfCancellationRequested();
+                result.Files++;
+                try
+                {
+                    using var input = OpenRead(n);
+                    int read;
+                    while ((read = input.Read(buffer)) > 0)
+                    {
+                        ct.ThrowIfCancellationRequested();
+                        progress?.Report(read);
+                    }
+                    input.VerifyTail();
+                }
+                catch (VaultDamagedException)
+                { result.Damage.Add(new CheckIssue(File.Exists(BlobPath(n.Content)) ? "data" : "data-missing", n.Name)); }
+                catch (IOException) { result.Damage.Add(new CheckIssue("data-unreadable", n.Name)); }
+            }
+        }
+        finally { CryptographicOperations.ZeroMemory(buffer); }
+        var leftovers = Leftovers(files.Select(n => n.Content).ToHashSet(), out _);
+        result.LeftoverTemp = leftovers.Count(f => f.EndsWith(".tmp", StringComparison.OrdinalIgnoreCase));
+        result.LeftoverBlobs = leftovers.Count - result.LeftoverTemp;
+        result.Orphans = Children(Recovered).Count;
+        return result;
+    }
+
     public int RemoveLeftovers(bool all = false)
     {
         RequireWritable();
