@@ -50,6 +50,7 @@ public static class SingleFile
     /// <summary>Writes the header and a fresh password slot, then seals what <paramref name="write"/> writes as the content.</summary>
     internal static void Seal(string dest, Secret password, KdfParams kdf, Action<Stream> write)
     {
+        if (!kdf.AtLeastFloor && !Vault.AllowWeakKdf) throw new VaultException("Those Argon2 settings are below Strongbox's minimum.");
         var id = Crypto.NewId();
         using var key = Secret.Random(Crypto.KeyBytes);
         var slot = Slot.ForPassword(password.Span, kdf, key.Span, Scope, id);
