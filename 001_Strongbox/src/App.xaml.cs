@@ -421,7 +421,7 @@ public partial class App : Application
         _window.Refresh();
     }
 
-    public static MainWindow Main()
+    public static MainWindow GetMainWindow()
     {
         var a = Me;
         return a._window ?? (a._window = new MainWindow());
@@ -490,7 +490,7 @@ public partial class App : Application
 
             _window = new MainWindow();
             await System.Threading.Tasks.Task.Delay(500);
-            MainWindow.Shot(_window, System.IO.Path.Combine(folder, "Start.png"));
+            Strongbox.MainWindow.Shot(_window, System.IO.Path.Combine(folder, "Start.png"));
         }
         catch (Exception ex) { Log.Write("Screenshots: " + Log.Kind(ex)); }
 

@@ -326,10 +326,9 @@ public sealed class MainWindow : Window
         _licence.Text = App.ReadOnly && st.CanRun ? "Read-only" : Licensing.ShortLabel(st);
         _licence.Foreground = st.State == default ? Kit.Dim : Kit.Accent;
         _readOnly.Visibility = App.ReadOnly ? Visibility.Visible : Visibility.Collapsed;
-        // An ended or absent trial gets a fixed wording; every other read-only reason shows the
+        // An ended trial gets a fixed wording; every other read-only reason shows the
         // licensing message itself.
-        _readOnlyText.Text = (st.State is Mint.Client.LicenceState.ExpiredTrial
-            or Mint.Client.LicenceState.NoTrial
+        _readOnlyText.Text = (st.State is Mint.Client.LicenceState.TrialEnded
                 ? "Read-only mode: the trial has ended. "
                 : "Read-only mode: " + st.Message + " ")
             + "Your vaults still unlock, and you can browse, preview, open to view, export and check them. "

@@ -443,7 +443,7 @@ public sealed class Vault : IDisposable
     public List<Node> Search(string text)
     { lock (_gate) return _nodes.Values.Where(n => n.Name.Contains(text, StringComparison.CurrentCultureIgnoreCase) && n.Deleted == null && !AncestorBinned(n)).ToList(); }
 
-    public (int Files, int Folders, long Bytes) Totals()
+    public (int Files, int Folders, long Size) Totals()
     { lock (_gate) return (_nodes.Values.Count(n => !n.IsFolder), _nodes.Values.Count(n => n.IsFolder), _nodes.Values.Sum(n => n.Size)); }
 
     // Naming

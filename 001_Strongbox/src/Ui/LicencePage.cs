@@ -132,7 +132,7 @@ public sealed class LicencePage : PageBase
         _message.Text = status.State switch
         {
             LicenceState.Trial => "Everything works during the trial. When it ends, Strongbox becomes read-only until a licence key is entered; your vaults still unlock and everything in them can still be exported.",
-            LicenceState.Expired => "The trial has ended, so Strongbox is read-only. Your vaults still unlock, and you can browse, preview, export and check them. Enter a licence key to add and change files again.",
+            LicenceState.TrialEnded => "The trial has ended, so Strongbox is read-only. Your vaults still unlock, and you can browse, preview, export and check them. Enter a licence key to add and change files again.",
             LicenceState.Licensed => status.Message,
             _ => status.Message + " Strongbox is read-only until this is sorted out; your vaults still unlock and can be exported.",
         };

@@ -1171,8 +1171,8 @@ public sealed class VaultView : UserControl
                 + ". Changing the password, or strengthening these settings, re-wraps one small key; no file is re-encrypted, so it takes a second however large the vault is.",
                     12.5, Kit.Dim, italic: true),
                 Kit.Line2(
-                    Gated(Kit.Btn("Change password…", () => { new ChangePasswordDialog(s, false).Ask(Win); Refresh(); })),
-                    Gated(Kit.Btn("Strengthen the settings for this PC…", () => { new ChangePasswordDialog(s, strengthen: true).Ask(Win); Refresh(); }, ghost: true))),
+                    Gated(Kit.Btn("Change password…", () => { new ChangePasswordDialog(s, s.UnlockedBy == "recovery key", false, Win!).Ask(Win); Refresh(); })),
+                    Gated(Kit.Btn("Strengthen the settings for this PC…", () => { new ChangePasswordDialog(s, false, strengthenOnly: true, Win!).Ask(Win); Refresh(); }, ghost: true))),
                 Kit.T("If someone may already have both a copy of this vault's folder and your old password, changing the password is not enough: the old copy still opens with the old password. Make a new vault and move the files across.", 11.5, Kit.Faint, italic: true)));
 
         // A forgotten password with no recovery key means nobody can open the vault, ever.
