@@ -158,6 +158,30 @@ public class VaultTests : Temp
     }
 
     [Fact]
+    public void ReplacedContentReadsBackAndTheOldDataGoes()
+    {
+        using var v = NewVault();
+        var n = Add(v, "f.txt", Bytes(10));
+        var old = BlobPath(n);
+        v.ReplaceContent(n, new MemoryStream(Bytes(70000)), 5);
+        Assert.False(File.Exists(old));
+        using var again = Vault.Open(VaultDir, Pw("correct horse"));
+        Assert.Equal(Bytes(70000), ReadAll(again, again.Get(n.Id)!));
+    }
+
+    [Fact]
+    public void ReadOnlyVaultReadsButRefusesChanges()
+    {
+        using (var v = NewVault()) Add(v, "f.txt", Bytes(10));
+        using var ro = Vault.Open(VaultDir, Pw("correct horse"), writable: false);
+        var n = ro.Search("F.TXT").Single();
+        Assert.Equal(Bytes(10), ReadAll(ro, n));
+        Assert.Throws<VaultReadOnlyException>(() => Add(ro, "g.txt", Bytes(1)));
+        Assert.Throws<VaultReadOnlyException>(() => ro.Delete(n));
+        Assert.Throws<VaultReadOnlyException>(() => ro.NewRecoveryKey());
+    }
+
+    [Fact]
     public void NativeAndManagedArgon2idAgree()
     {
         Span<byte> salt = stackalloc byte[16], native = stackalloc byte[32], managed = stackalloc byte[32];

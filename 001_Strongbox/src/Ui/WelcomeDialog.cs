@@ -20,7 +20,7 @@ public sealed class WelcomeDialog : Dialog
             + "decrypted copy in a private temporary folder until you put it away or the vault locks.", Kit.Watch), 8);
         Add(Bullet($"Strongbox is free to try for {Licensing.TrialDays} days. After that, without a licence, it is read-only: "
             + "every vault still unlocks, and everything in it can be exported.", Kit.Accent), 8);
-        Add(Kit.T("Help and limits, on the left, says more about what is and is not protected.", 12, Kit.Faint, false, true), 16);
+        Add(Kit.Link("Help and limits says more about what is and is not protected", () => { Close(); Kit.Navigate?.Invoke("Help"); }), 16);
         AddButton("Start", Close, primary: true);
     }
 
