@@ -146,7 +146,8 @@ public static class Outside
     /// <summary>At lock, while the vault still has its keys: saves every pending change. Returns the copies to remove.</summary>
     public static List<Copy> SaveAll(Session s)
     {
-        foreach (var c in s.Outside.Where(c => !c.ViewOnly)) Save(c, CancellationToken.None);
+        // Quietly: the view has let go of the vault's content already, and the lock tells the window itself.
+        foreach (var c in s.Outside.Where(c => !c.ViewOnly)) Save(c, CancellationToken.None, tell: false);
         return s.Outside.ToList();
     }
 
@@ -195,7 +196,7 @@ public static class Outside
     }
 
     /// <summary>Encrypts a changed copy back into the vault, and says how that went in its State.</summary>
-    static void Save(Copy c, CancellationToken ct)
+    static void Save(Copy c, CancellationToken ct, bool tell = true)
     {
         if (!Differs(c)) return;
         var f = new FileInfo(c.Path);
@@ -220,7 +221,7 @@ public static class Outside
         }
         if (state == c.State) return;
         c.State = state;
-        Changed?.Invoke();
+        if (tell) Changed?.Invoke();
     }
 
     static void PutAway(Copy c)

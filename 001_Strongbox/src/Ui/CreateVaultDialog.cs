@@ -75,6 +75,8 @@ public sealed class CreateVaultDialog : Dialog
                 App.S.Save();
                 Say("Making the vault…");
                 var s = await App.Create(folder, password, kdf);
+                // The new vault's view takes the session, so it lets go of the content when the vault locks.
+                App.GetMainWindow().ViewOf(s.Ref).Adopt(s);
                 Created = s.Ref;
                 fields.Clear();
                 _busy = false;
