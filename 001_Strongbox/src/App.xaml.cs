@@ -86,7 +86,7 @@ public partial class App : Application
         var asked = new System.Threading.EventWaitHandle(false, System.Threading.EventResetMode.AutoReset, name + ".ask");
         _ask = System.IO.MemoryMappedFiles.MemoryMappedFile.CreateOrOpen(name + ".path", 4096);
 
-        string? fileArg = e.Args.FirstOrDefault(a => !a.StartsWith("--") && (System.IO.File.Exists(a) || System.IO.Directory.Exists(a)));
+        string? fileArg = e.Args.Where(a => !a.StartsWith("--") && (System.IO.File.Exists(a) || System.IO.Directory.Exists(a))).Select(a => System.IO.Path.GetFullPath(a)).FirstOrDefault();
 
         // A screenshot run skips the hand-over, so it can start beside a running copy without
         // handing itself to it.
@@ -489,6 +489,7 @@ public partial class App : Application
             System.IO.Directory.CreateDirectory(folder);
 
             _window = new MainWindow();
+            _window.Go("start");
             await System.Threading.Tasks.Task.Delay(500);
             Strongbox.MainWindow.Shot(_window, System.IO.Path.Combine(folder, "Start.png"));
         }

@@ -198,7 +198,7 @@ public sealed class MainWindow : Window
             if (App.S.Tray)
                 Hide();                                  // carries on unlocking links in the tray
             else
-                App.ExitApp();                           // nothing left to return to
+                Dispatcher.BeginInvoke(App.ExitApp);     // nothing left to return to; Quit closes the window once Closing is over
         };
 
         try

@@ -36,11 +36,13 @@ public static class SingleFile
             if (File.Exists(source)) AddFile(tar, source, Path.GetFileName(source), progress);
             else
             {
-                // The folder keeps its own name and its tree.
-                var root = Path.GetDirectoryName(Path.GetFullPath(source).TrimEnd(Path.DirectorySeparatorChar))!;
-                foreach (var path in Directory.EnumerateFileSystemEntries(source, "*", SearchOption.AllDirectories).Prepend(source))
+                // The folder keeps its own name and its tree. A drive's root has no parent to be named
+                // against, so its entries are named from the root itself.
+                var root = Path.GetDirectoryName(Path.GetFullPath(source).TrimEnd(Path.DirectorySeparatorChar));
+                var entries = Directory.EnumerateFileSystemEntries(source, "*", SearchOption.AllDirectories);
+                foreach (var path in root is null ? entries : entries.Prepend(source))
                 {
-                    var name = Path.GetRelativePath(root, path).Replace('\\', '/');
+                    var name = Path.GetRelativePath(root ?? Path.GetFullPath(source), path).Replace('\\', '/');
                     if (File.Exists(path)) AddFile(tar, path, name, progress);
                     else tar.WriteEntry(new PaxTarEntry(TarEntryType.Directory, name + "/"));
                 }

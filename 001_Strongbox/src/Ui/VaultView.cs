@@ -716,8 +716,8 @@ public sealed class VaultView : UserControl
         {
             var f = s.Vault.Get(_folder);
             // The crumbs are built by walking parents up to the root. An empty Parent or a missing
-            // record ends the walk.
-            while (f != null) { parts.Insert(0, (f.Id, f.Name)); f = f.Parent.Length > 0 ? s.Vault.Get(f.Parent) : null; }
+            // record ends the walk, and in the Bin tab so does the first folder that is not in the bin.
+            while (f != null && (_tab != "bin" || s.Vault.InBin(f))) { parts.Insert(0, (f.Id, f.Name)); f = f.Parent.Length > 0 ? s.Vault.Get(f.Parent) : null; }
         }
         parts.Insert(0, ("", _tab == "bin" ? Ref.Name + "  ›  Bin" : Ref.Name));
 
@@ -769,9 +769,13 @@ public sealed class VaultView : UserControl
 
     /// <summary>
     /// Going up from the recovered pseudo-folder leads to the root. A folder whose record has
-    /// vanished also falls back to the root.
+    /// vanished also falls back to the root, and so does, in the Bin tab, one whose parent is not in the bin.
     /// </summary>
-    private void Up(Session s) { _folder = _folder == RecoveredId ? "" : s.Vault.Get(_folder)?.Parent ?? ""; Fill(); }
+    private void Up(Session s)
+    {
+        var p = _folder == RecoveredId ? null : s.Vault.Get(s.Vault.Get(_folder)?.Parent ?? "");
+        _folder = p != null && (_tab != "bin" || s.Vault.InBin(p)) ? p.Id : ""; Fill();
+    }
 
     private void RowMenu(MouseButtonEventArgs e)
     {
