@@ -682,8 +682,8 @@ public sealed class Vault : IDisposable
         {
             RequireFolder(newParent);
             // Following the target's parent chain up and finding this node means the move would
-            // create a cycle.
-            for (var p = newParent; p.Length > 0 && _nodes.TryGetValue(p, out var f); p = f.Parent)
+            // create a cycle. The walk has the same cap as AncestorBinned, for a cycle already there.
+            for (var (p, i) = (newParent, 0); p.Length > 0 && _nodes.TryGetValue(p, out var f) && i < 4096; i++, p = f.Parent)
                 if (p == x.Id) throw new VaultException("A folder cannot be moved into itself.");
             // The child map is dropped so that FreeName sees the current siblings.
             _kids = null;
@@ -773,13 +773,15 @@ public sealed class Vault : IDisposable
     public void ExportFile(Node n, string dest, IProgress<long>? progress = null, CancellationToken ct = default)
     {
         var buffer = GC.AllocateArray<byte>(64 * 1024, pinned: true);
+        bool made = false;
         try
         {
             using (var input = OpenRead(n))
             {
-                // CreateNew never overwrites an existing file. That failure is excluded from the
-                // cleanup below, so the existing file is not deleted.
+                // CreateNew never overwrites an existing file. The cleanup below deletes only a file
+                // this call made, so a file already there is never deleted.
                 using var output = new FileStream(dest, FileMode.CreateNew, FileAccess.Write, FileShare.None, 64 * 1024);
+                made = true;
                 int read;
                 while ((read = input.Read(buffer, 0, buffer.Length)) > 0)
                 {
@@ -799,7 +801,7 @@ public sealed class Vault : IDisposable
             }
             catch (Exception e) when (e is IOException or ArgumentOutOfRangeException or UnauthorizedAccessException) { }
         }
-        catch (Exception e) when (e is not IOException { HResult: unchecked((int)0x80070050) }) // exists: keep what is there
+        catch when (made)
         {
             try { File.Delete(dest); } catch (IOException) { }
             throw;

@@ -77,6 +77,13 @@ public class VaultTests : Temp
         // Exported, the damaged file is reported and not left behind.
         Assert.Equal([n], v.Export(n, Path.Combine(Dir, "out")));
         Assert.False(File.Exists(Path.Combine(Dir, "out", "f.bin")));
+
+        // With its data gone, an export over a file already there fails and leaves that file as it was.
+        File.Delete(BlobPath(n));
+        var there = Path.Combine(Dir, "there.bin");
+        File.WriteAllText(there, "mine");
+        Assert.Throws<VaultDamagedException>(() => v.ExportFile(n, there));
+        Assert.Equal("mine", File.ReadAllText(there));
     }
 
     [Fact]
@@ -125,6 +132,23 @@ public class VaultTests : Temp
         // What was done is what another opening reads from the disk.
         using var again = Vault.Open(VaultDir, Pw("correct horse"));
         Assert.Equal(["A"], again.Children(Vault.Root).Select(n => n.Name));
+    }
+
+    [Fact]
+    public async Task MoveEndsWhenTwoMachinesLeftFoldersInACycle()
+    {
+        // Not disposed by a using: Dispose would wait on a move that never ends.
+        var v = NewVault();
+        var (a, b, c) = (v.CreateFolder(Vault.Root, "A"), v.CreateFolder(Vault.Root, "B"), v.CreateFolder(Vault.Root, "C"));
+        using (var other = Vault.Open(VaultDir, Pw("correct horse")))
+        {
+            v.Move(a, b.Id);
+            other.Move(other.Get(b.Id)!, a.Id);
+        }
+        v.Reload();
+        await Task.Run(() => v.Move(c, a.Id)).WaitAsync(TimeSpan.FromSeconds(20));
+        Assert.Equal(a.Id, c.Parent);
+        v.Dispose();
     }
 
     [Fact]
