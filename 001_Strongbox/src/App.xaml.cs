@@ -326,9 +326,9 @@ public partial class App : Application
     /// <summary>The vault on the list for this folder, added there if it is not yet.</summary>
     public static VaultRef Know(string folder)
     {
-        // Paths are normalised and trailing backslashes trimmed, and matching ignores case, so
-        // "C:\V\" and "c:\v" are the same vault.
-        folder = System.IO.Path.GetFullPath(folder).TrimEnd('\\');
+        // Paths are normalised and trailing backslashes trimmed, but for a drive's root ("E:\"),
+        // and matching ignores case, so "C:\V\" and "c:\v" are the same vault.
+        folder = System.IO.Path.TrimEndingDirectorySeparator(System.IO.Path.GetFullPath(folder));
         var existing = S.Vaults.FirstOrDefault(v => v.Path.Equals(folder, StringComparison.OrdinalIgnoreCase));
         if (existing is not null) return existing;
 

@@ -55,7 +55,9 @@ public sealed class Hotkey : IDisposable
                 case "shift": mods |= shift; continue;
                 case "win": case "windows": mods |= win; continue;
             }
-            if (!Enum.TryParse(word, true, out WinInput.Key k) || k == WinInput.Key.None) return null;
+            // A digit names its key (D0 to D9); no number is read as the enum's value.
+            string name = word.Length == 1 && char.IsAsciiDigit(word[0]) ? "D" + word : word;
+            if (int.TryParse(name, out _) || !Enum.TryParse(name, true, out WinInput.Key k) || k == WinInput.Key.None) return null;
             vk = (uint)KeyInterop.VirtualKeyFromKey(k);
         }
         // A bare key without a modifier is refused, as is a combination that is only modifiers. If

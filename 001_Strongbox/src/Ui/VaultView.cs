@@ -716,8 +716,9 @@ public sealed class VaultView : UserControl
         {
             var f = s.Vault.Get(_folder);
             // The crumbs are built by walking parents up to the root. An empty Parent or a missing
-            // record ends the walk, and in the Bin tab so does the first folder that is not in the bin.
-            while (f != null && (_tab != "bin" || s.Vault.InBin(f))) { parts.Insert(0, (f.Id, f.Name)); f = f.Parent.Length > 0 ? s.Vault.Get(f.Parent) : null; }
+            // record ends the walk, and so does a folder met twice (parents in a cycle); in the Bin
+            // tab so does the first folder that is not in the bin.
+            while (f != null && !parts.Exists(x => x.id == f.Id) && (_tab != "bin" || s.Vault.InBin(f))) { parts.Insert(0, (f.Id, f.Name)); f = f.Parent.Length > 0 ? s.Vault.Get(f.Parent) : null; }
         }
         parts.Insert(0, ("", _tab == "bin" ? Ref.Name + "  ›  Bin" : Ref.Name));
 
@@ -1090,8 +1091,8 @@ public sealed class VaultView : UserControl
         if (d.ShowDialog(Win) != true) return;
         string dest = d.FolderName;
         // Exporting into the vault's own folder is refused. This is a case-insensitive prefix
-        // check on the full path.
-        if (Path.GetFullPath(dest).StartsWith(Ref.Path, StringComparison.OrdinalIgnoreCase))
+        // check on the full path, by whole folder names, so a sibling "Vault2" is not inside "Vault".
+        if ((Path.GetFullPath(dest) + '\\').StartsWith(Ref.Path.TrimEnd('\\') + '\\', StringComparison.OrdinalIgnoreCase))
         {
             Dialog.Tell(Win, "Not there", "That is inside the vault's own folder. Choose a folder somewhere else.");
             return;
